@@ -396,7 +396,7 @@ internal static partial class LoadJvSince
             Birth = Ymd(rec, 38),
             Sex = One(rec, 200),
             Trainer = Code5(rec, 849),
-            Ped = Ped14(rec, 204, 46),
+            Ped = BreedWidth == 8 ? PedBreed(rec, 204, 44) : Ped14(rec, 204, 46),
         };
         Horses[blood] = row;
     }

@@ -200,6 +200,15 @@ static partial class LoadJvSince
   static bool StoreMeetingGoing(string today, Dictionary<string, MeetingGoing> found,
     Dictionary<string, MeetingHorse> scratches, Dictionary<string, MeetingHorse> jockeys)
   {
+    string sql = MeetingChangeSql(today, found, scratches, jockeys);
+    if (sql == null) return true;
+    // On failure the SQL error stays in StopReason for the warning.
+    string err; NoteFinishSave("速報馬場"); if (!RunSql(w => w.Write(sql), out err)) { StopReason = err; return false; }
+    return true;
+  }
+  static string MeetingChangeSql(string today, Dictionary<string, MeetingGoing> found,
+    Dictionary<string, MeetingHorse> scratches, Dictionary<string, MeetingHorse> jockeys)
+  {
     // today must be yyyyMMdd. The notice date is written as yyyy-MM-dd.
     string year = today.Substring(0, 4), md = today.Substring(4, 4);
     string noticeDate = year + "-" + today.Substring(4, 2) + "-" + today.Substring(6, 2);
@@ -259,10 +268,8 @@ static partial class LoadJvSince
     AppendEntryChanges(sql, today, scratches, jockeys);
     if (sql.Length > before) count++;
     sql.AppendLine("COMMIT;");
-    if (count == 0) return true;
-    // On failure the SQL error stays in StopReason for the warning.
-    string err; NoteFinishSave("速報馬場"); if (!RunSql(w => w.Write(sql.ToString()), out err)) { StopReason = err; return false; }
-    return true;
+    if (count == 0) return null;
+    return sql.ToString();
   }
   /// <summary>
   /// Takes StopReason and clears it so the next part does not report a stale reason. Falls back to

@@ -286,7 +286,7 @@ static partial class LoadJvSince
         if (from == null) { StopReason = "再開の時刻が読めない"; return false; }
         if (LatestOnly) Console.Error.WriteLine("from " + from);
 
-        ReadingSpec = spec; int opt = YearOnly ? 4 : 1;
+        ReadingSpec = spec; int opt = YearOnly ? SetupOption : 1;
         int size, download;
         int rc = OpenAt(t, jv, spec, from, opt, out size, out download);
         if (StopIfCancelled()) return false;
@@ -306,7 +306,7 @@ static partial class LoadJvSince
         int fileTotal = size + download;
         NoteFetchLog(spec + " を開いた ファイル " + fileTotal.ToString(CultureInfo.InvariantCulture)
             + " ダウンロード " + download.ToString(CultureInfo.InvariantCulture));
-        int downloadHours = YearOnly ? YearDownloadHours : 6;
+        int downloadHours = MasterOnly ? MasterDownloadHours : YearOnly ? YearDownloadHours : LatestDownloadHours;
         if (download > 0)
         {
             NotePhase(PhaseDownloadToken);
@@ -436,6 +436,7 @@ static partial class LoadJvSince
                     NoteShortRa(name, rec);
                     // Two units are counted per record byte, so a 1270-byte record adds 2540.
                     BatchBytes += valid * 2L;
+                    if (MasterOnly && !MasterLayout(rec)) { FlushShortRa(name); return false; }
                     Dispatch(rec);
                     // If the flush fails, the short-RA count is printed before stopping.
                     if (!FlushIfLarge(name)) { FlushShortRa(name); return false; }

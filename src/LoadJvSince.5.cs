@@ -472,6 +472,8 @@ internal static partial class LoadJvSince
         {
             w.Write("\\set ON_ERROR_STOP on\n");
             WriteTextFile(w, sql.ToString());
+            // The O2-O6 inserts that StoreOdds wrote to the odds file come after their races.
+            if (OddsPath != null) WriteTextFile(w, File.ReadAllText(OddsPath, Utf8));
             WriteTextFile(w, foot.ToString());
             SqlSentBytes = w.BaseStream.Position;
         }, out output, out errorText);

@@ -150,7 +150,8 @@ internal static partial class LoadJvSince {
 				jvType.InvokeMember("JVClose", BindingFlags.InvokeMethod,
 					null, jv, null);
 			} catch (TargetInvocationException) { }
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(jv);
+			if (System.Runtime.InteropServices.Marshal.IsComObject(jv))
+				System.Runtime.InteropServices.Marshal.ReleaseComObject(jv);
 		}
 		if (StopReason != null) {
 			PrintStop();

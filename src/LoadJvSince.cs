@@ -35,6 +35,7 @@ internal static partial class LoadJvSince
     private const string DbUser = "boon_app";
     private const string ScreenPortEnv = "BOON_SCREEN_PORT";
     private const string FetchCancelEnv = "BOON_FETCH_CANCEL";
+    private const string JvLinkDllEnv = "BOON_JV_LINK_DLL";
     private const string CancelledToken = "cancelled";
     private const string NeedInitialToken = "need_initial";
     private const int RecordProgressStep = 100;
@@ -171,7 +172,7 @@ internal static partial class LoadJvSince
     private static readonly int[] AuthOpenWaitSeconds = {1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1};
     private static readonly int[] AuthOpenCodes = {-111, -308, -402, -403, -404, -504};
 
-    private static WaitCall AuthWait;
+    private static WaitCall AuthWait = WaitAuthSeconds;
     private static readonly string[] OpenSpecs =
     {
         "RACE", "DIFN", "DIFF", "BLDN", "BLDF", "MING", "SNAP", "SLOP", "WOOD",
@@ -287,7 +288,7 @@ internal static partial class LoadJvSince
         }
 
         // Every command below this point creates the COM client and must run in a 32-bit process.
-        if (System.IntPtr.Size != 4)
+        if (System.IntPtr.Size != 4 && String.IsNullOrEmpty(Environment.GetEnvironmentVariable(JvLinkDllEnv)))
         {
             System.Console.WriteLine("32bit のプロセスで実行する");
             return 1;
@@ -416,7 +417,8 @@ internal static partial class LoadJvSince
         jv = null;
         try
         {
-            type = Type.GetTypeFromCLSID(Clsid);
+            string dll = Environment.GetEnvironmentVariable(JvLinkDllEnv);
+            type = String.IsNullOrEmpty(dll) ? Type.GetTypeFromCLSID(Clsid) : Array.Find(Assembly.LoadFrom(dll).GetTypes(), x => x.GUID == Clsid);
             if (type == null)
             {
                 return false;
