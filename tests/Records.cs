@@ -86,7 +86,7 @@ public sealed class Rec
     {
         Rec r = new Rec("UM", "1", 862).Put(11, blood).Put(38, "20200401").Put(46, "マスタウマ").Put(200, "1").Put(849, "01001");
         for (int k = 0; k < 14; k++)
-            r.Put(204 + k * (width + 36), (width == 8 ? "B" : "BR") + blood.Substring(blood.Length - 5) + k.ToString("00", CultureInfo.InvariantCulture));
+            r.Put(204 + k * (width + 36), (width == 8 ? "B" : "BR") + blood.Substring(width == 8 ? 5 : 4) + k.ToString("00", CultureInfo.InvariantCulture));
         return r;
     }
 
