@@ -199,10 +199,9 @@ internal static partial class LoadJvSince
             if (got <= 0) CloseJvQuiet(t, jv);
             if (got == 0) break;
             if (got < 0) { StopReason = "0B14 JVGets=" + got.ToString(CultureInfo.InvariantCulture); return false; }
-            byte[] raw = gArgs[0] as byte[];
-            int valid = raw == null ? 0 : Math.Min(got, raw.Length);
-            byte[] rec = new byte[valid];
-            Buffer.BlockCopy(raw ?? rec, 0, rec, 0, valid);
+            byte[] raw = (byte[])gArgs[0];
+            byte[] rec = new byte[Math.Min(got, raw.Length)];
+            Buffer.BlockCopy(raw, 0, rec, 0, rec.Length);
             TakeMeetingRecord(rec, today, found, scratches, jockeys);
             records++;
         }
