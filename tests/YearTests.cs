@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // year, years and special: stored RACE data through the stand-in into the database.
@@ -83,6 +84,18 @@ public class YearTests
         p.Run("special");
         Assert.Equal(new[] { "読んだファイル\t2", "更新\t1", "0件\t1" }, p.Lines);
         Assert.Equal("0123", Program.Sql("SELECT special_race_number FROM race;"));
+    }
+
+    [Fact]
+    public void ASqlErrorStopsTheLoadWithTheDatabasesMessageAndMarksNoFile()
+    {
+        Program.ResetDatabase();
+        var p = new Program();
+        p.Write("RACE", "RAVM20240301120000.txt", Rec.Race("7", "20240230", "05", 1));
+        p.Run("year", "2024", "20241231");
+        Assert.Equal(1, p.Code);
+        Assert.Matches("^データの時刻 無し\t.*\t.*out of range", p.Lines.Last());
+        Assert.Equal("0|0", Program.Sql("SELECT count(*), (SELECT count(*) FROM import_file) FROM race;"));
     }
 
     [Fact]
