@@ -16,7 +16,6 @@ public class MasterTests
     {
         Program.ResetDatabase();
         var p = new Program();
-        p.Env["XDG_DATA_HOME"] = p.Data;
         p.Write("DIFN", "DIFN20240105120000.txt", Enumerable.Range(1, 205).Select(n => Rec.Horse(Blood(n), 10)).Concat(new[] { new Rec("UM", "1", 500) }).ToArray());
         p.Write("BLDN", "BLDN20240105120000.txt", Rec.Breed("1990000001", "チチ"), Rec.Strain("1990000009", "ケイトウ"), Rec.Strain("1990000001", ""));
         p.Run("master");
@@ -39,8 +38,7 @@ public class MasterTests
         p.Write("DIFN", "DIFN20240107120000.txt", Rec.Horse(Blood(1), 10).Put(200, "2"));
         p.Run("master");
         Assert.Equal("0|2", Program.Sql("SELECT (SELECT count(*) FROM prediction_save), sex_code FROM horse WHERE blood_id = '2020100001';"));
-        string log = File.ReadAllText(Directory.GetFiles(Path.Combine(p.Data, "boon-horse-racing-value", "logs"))[0]);
-        Assert.Contains("prediction_save を消した\u3000WriteMasters\u3000horse.blood_id=2020100001\u3000sex_code\u30001→2", log);
+        Assert.Contains("prediction_save を消した\u3000WriteMasters\u3000horse.blood_id=2020100001\u3000sex_code\u30001→2", p.FetchLog);
     }
 
     [Fact]

@@ -28,6 +28,14 @@ public sealed class Program
         Env["JV_LINK_DATA"] = Data;
         Env["JV_LINK_SERVICE_KEY"] = "test-key";
         Env["BOON_FETCH_CANCEL"] = "";
+        // The fetch log goes under the local application data folder, here the test's own.
+        Env["XDG_DATA_HOME"] = Data;
+    }
+
+    // The day's fetch log file that the program writes.
+    public string FetchLog
+    {
+        get { return System.IO.File.ReadAllText(Directory.GetFiles(Path.Combine(Data, "boon-horse-racing-value", "logs"))[0]); }
     }
 
     private static string FindRoot()

@@ -57,7 +57,6 @@ public class YearTests
     {
         Program.ResetDatabase();
         var p = new Program();
-        p.Env["XDG_DATA_HOME"] = p.Data;
         p.Write("RACE", "RAVM20240106120000.txt", Rec.Race("7", "20240106", "05", 1));
         p.Run("year", "2024", "20241231");
         Program.Sql("INSERT INTO prediction_save DEFAULT VALUES;");
@@ -68,8 +67,7 @@ public class YearTests
         p.Run("year", "2024", "20241231");
         Assert.Equal(0, p.Code);
         Assert.Equal("0|1800", Program.Sql("SELECT (SELECT count(*) FROM prediction_save), distance_m FROM race;"));
-        string log = File.ReadAllText(Directory.GetFiles(Path.Combine(p.Data, "boon-horse-racing-value", "logs"))[0]);
-        Assert.Contains("prediction_save を消した\u3000WriteRaces\u3000race.id=1\u3000distance_m\u30001600→1800", log);
+        Assert.Contains("prediction_save を消した\u3000WriteRaces\u3000race.id=1\u3000distance_m\u30001600→1800", p.FetchLog);
     }
 
     [Fact]
