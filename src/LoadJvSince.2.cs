@@ -586,7 +586,7 @@ internal static partial class LoadJvSince
             || !int.TryParse(h.Substring(2, 2), NumberStyles.None, CultureInfo.InvariantCulture, out day)
             || !int.TryParse(h.Substring(4, 2), NumberStyles.None, CultureInfo.InvariantCulture, out hour)
             || !int.TryParse(h.Substring(6, 2), NumberStyles.None, CultureInfo.InvariantCulture, out minute)
-            || month < 1 || month > YearDownloadHours || day < 1 || day > LastCalendarDay || hour > 23 || minute > 59)
+            || month < 1 || month > 12 || day < 1 || day > LastCalendarDay || hour > 23 || minute > 59)
             return "";
         string year = Ascii(rec, 11, 4);
         // The field reads as MMddHHmm. It is joined with the record year into "yyyy-MM-dd

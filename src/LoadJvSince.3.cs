@@ -460,6 +460,7 @@ static partial class LoadJvSince
       // The cap counts every call, including -1 returns that carry no record.
       if (pages > 100000)
       {
+        CloseJvQuiet(t, jv);
         StopReason = "速報重勝式のレコードが多すぎる";
         return false;
       }

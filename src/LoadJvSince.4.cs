@@ -73,6 +73,7 @@ static partial class LoadJvSince
             Dispatch(rec);
             seen++;
         }
+        CloseJvQuiet(t, jv);
         StopReason = "速報成績のレコードが多すぎる"; return false;
     }
 
@@ -83,9 +84,9 @@ static partial class LoadJvSince
         List<string> keys = new List<string>();
         foreach (string key in KnownRaces)
         {
-            // Only keys of length JockeyRemovedAt that start with today's Tokyo date are opened.
+            // Only keys of length 16 that start with today's Tokyo date are opened.
             // Ordinal sorting fixes the order.
-            if (key.Length == JockeyRemovedAt && key.StartsWith(day, StringComparison.Ordinal)) keys.Add(key);
+            if (key.Length == 16 && key.StartsWith(day, StringComparison.Ordinal)) keys.Add(key);
         }
         keys.Sort(StringComparer.Ordinal);
         int seen = 0, none = 0, done = 0;
@@ -154,6 +155,7 @@ static partial class LoadJvSince
             Dispatch(rec);
             seen++;
         }
+        CloseJvQuiet(t, jv);
         StopReason = "速報馬体重のレコードが多すぎる"; return false;
     }
 

@@ -100,7 +100,7 @@ internal static partial class LoadJvSince
             // Only keys of exactly this length are kept. A NULL held_year, held_month_day,
             // racecourse_code or race_number makes the whole concatenation NULL, which prints as
             // an empty line and is dropped by the split.
-            if (key.Length == JockeyRemovedAt)
+            if (key.Length == 16)
             {
                 KnownRaces.Add(key);
             }

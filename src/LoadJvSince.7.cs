@@ -75,7 +75,7 @@ internal static partial class LoadJvSince {
 	}
 
 	/// <summary>
-	/// Only "RA" records with a number and a key of length JockeyRemovedAt produce SQL. Anything
+	/// Only "RA" records with a number and a key of length 16 produce SQL. Anything
 	/// else gives null and is passed over.
 	/// </summary>
 	static string SpecialUpdateFor(byte[] rec) {
@@ -84,7 +84,7 @@ internal static partial class LoadJvSince {
 		var number = SpecialNumber(rec);
 		var key = RaceKey(rec);
 		if (number == null || key == null
-				|| key.Length != JockeyRemovedAt) return null;
+				|| key.Length != 16) return null;
 		return SpecialUpdateSql(key, number);
 	}
 

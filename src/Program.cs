@@ -367,7 +367,7 @@ static partial class LoadJvSince
 
 	static string RaceName(byte[] rec)
 	{
-		string text = QuietText(rec, 32, SaveTimeoutMinutes);
+		string text = QuietText(rec, 32, 60);
 		if (text == null)
 		{
 			return null;
