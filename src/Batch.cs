@@ -208,39 +208,39 @@ internal static partial class LoadJvSince
             return;
         }
 
-        var b = new StringBuilder();
-        foreach (string output2 in output.Split(new char[]
+        var lines = new StringBuilder();
+        foreach (string line in output.Split(new char[]
         {
             '\n',
             '\r'
         }, StringSplitOptions.RemoveEmptyEntries))
         {
-            var text = output2.Trim();
+            var text = line.Trim();
             if (!text.StartsWith("prediction_save を消した", StringComparison.Ordinal))
             {
                 continue;
             }
-            b.AppendLine(text);
+            lines.AppendLine(text);
         }
-        if (b.Length == 0)
+        if (lines.Length == 0)
         {
             return;
         }
         // Failures while writing the log are swallowed so they never affect the import result.
         try
         {
-            var localApplicationLocalData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            if (localApplicationLocalData == null || localApplicationLocalData.Length == 0)
+            var localData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            if (localData == null || localData.Length == 0)
             {
                 return;
             }
-            var passedFiles = Path.Combine(localApplicationLocalData, AppDirName, "logs");
-            Directory.CreateDirectory(passedFiles);
-            var tokyoStandardTimeId = TimeZoneInfo.FindSystemTimeZoneById("Tokyo Standard Time");
-            var kamidanaIdHourTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, tokyoStandardTimeId);
+            var logDir = Path.Combine(localData, AppDirName, "logs");
+            Directory.CreateDirectory(logDir);
+            var tokyo = TimeZoneInfo.FindSystemTimeZoneById("Tokyo Standard Time");
+            var now = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, tokyo);
             // There is one log file per Tokyo date, appended as UTF-8 without a BOM.
-            var logPath = Path.Combine(passedFiles, "fetch-" + kamidanaIdHourTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".log");
-            File.AppendAllText(logPath, b.ToString(), new UTF8Encoding(false));
+            var logPath = Path.Combine(logDir, "fetch-" + now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".log");
+            File.AppendAllText(logPath, lines.ToString(), Utf8);
         }
         catch (Exception)
         {
@@ -249,19 +249,19 @@ internal static partial class LoadJvSince
 
     private static bool ReadPredictionSaveFilled()
     {
-        string spec;
+        string error;
 
-        var sw = Stopwatch.GetTimestamp();
-        var sf = RunSqlText("SELECT 1 FROM prediction_save LIMIT 1;", out spec);
-        FetchPredictTicks += Stopwatch.GetTimestamp() - sw;
+        var started = Stopwatch.GetTimestamp();
+        var output = RunSqlText("SELECT 1 FROM prediction_save LIMIT 1;", out error);
+        FetchPredictTicks += Stopwatch.GetTimestamp() - started;
         FetchPredictCount++;
-        if (spec != null)
+        if (error != null)
         {
-            StopReason = spec;
+            StopReason = error;
             return false;
         }
         // Any non-blank output means the table has at least one row.
-        PredictionSaveHasRows = sf != null && sf.Trim().Length > 0;
+        PredictionSaveHasRows = output != null && output.Trim().Length > 0;
         PredictionSaveChecked = true;
         return true;
     }
@@ -300,16 +300,16 @@ internal static partial class LoadJvSince
             }
             HeldPays++;
         }
-        var rec2 = new HeldRecord();
-        rec2.Id = id;
-        rec2.FileToken = CurrentFileToken;
-        rec2.FileName = CurrentFileName;
+        var held = new HeldRecord();
+        held.Id = id;
+        held.FileToken = CurrentFileToken;
+        held.FileName = CurrentFileName;
         // The offset is taken at the end of the file before writing, so it points at this record's
         // first byte.
-        rec2.Offset = HeldStore.Seek(0L, SeekOrigin.End);
-        rec2.Length = rec.Length;
+        held.Offset = HeldStore.Seek(0L, SeekOrigin.End);
+        held.Length = rec.Length;
         HeldStore.Write(rec, 0, rec.Length);
-        keep.Add(rec2);
+        keep.Add(held);
         HoldForFile(CurrentFileToken);
     }
 
@@ -329,17 +329,17 @@ internal static partial class LoadJvSince
             var rec = keep[i];
             var body = new byte[rec.Length];
             HeldStore.Seek(rec.Offset, SeekOrigin.Begin);
-            int t = 0;
+            int filled = 0;
             // Read may return fewer bytes than asked for, so keep reading. A zero return means the
             // temp file is shorter than the recorded offset plus length.
-            while (t < body.Length)
+            while (filled < body.Length)
             {
-                int n = HeldStore.Read(body, t, body.Length - t);
+                int n = HeldStore.Read(body, filled, body.Length - filled);
                 if (n <= 0)
                 {
                     throw new EndOfStreamException("保留のレコードが一時ファイルに無い");
                 }
-                t += n;
+                filled += n;
             }
             if (rec.Id == "HR")
             {
@@ -467,7 +467,7 @@ internal static partial class LoadJvSince
         // Held-file bookkeeping goes in the same transaction as the data.
         AppendHeldFileSql(foot);
         foot.AppendLine("COMMIT;");
-        long count = Stopwatch.GetTimestamp();
+        long started = Stopwatch.GetTimestamp();
         success = RunDatabase("exec", delegate (StreamWriter w)
         {
             w.Write("\\set ON_ERROR_STOP on\n");
@@ -478,7 +478,7 @@ internal static partial class LoadJvSince
             SqlSentBytes = w.BaseStream.Position;
         }, out output, out errorText);
 
-        fetchSqlTicks = Stopwatch.GetTimestamp() - count;
+        fetchSqlTicks = Stopwatch.GetTimestamp() - started;
 
         FetchSqlTicks += fetchSqlTicks;
         FetchSqlCount++;
@@ -511,9 +511,9 @@ internal static partial class LoadJvSince
             }
         }
 
-        foreach (KeyValuePair<string, NamedRow> q in Jockeys)
+        foreach (KeyValuePair<string, NamedRow> pair in Jockeys)
         {
-            NamedRow r = q.Value;
+            NamedRow r = pair.Value;
             sql.Append("INSERT INTO jockey (code, short_name, removed) VALUES (").Append(Q(r.Code)).Append(", ").Append(Q(r.Name)).Append(", ");
             if (r.Removed.HasValue)
             {
@@ -535,25 +535,25 @@ internal static partial class LoadJvSince
             sql.AppendLine(";");
         }
 
-        foreach (KeyValuePair<string, NamedRow> q in Trainers)
+        foreach (KeyValuePair<string, NamedRow> pair in Trainers)
         {
-            NamedRow r = q.Value;
+            NamedRow r = pair.Value;
             sql.Append("INSERT INTO trainer (code, short_name) VALUES (").Append(Q(r.Code)).Append(", ").Append(Q(r.Name)).AppendLine(")");
             sql.AppendLine("ON CONFLICT (code) DO UPDATE SET short_name = EXCLUDED.short_name;");
         }
 
-        foreach (KeyValuePair<string, BreedRow> insId in Breeds)
+        foreach (KeyValuePair<string, BreedRow> pair in Breeds)
         {
-            var r = insId.Value;
-            ForgetChanges allData = new ForgetChanges();
-            allData.AddPlain("sire_breeding_id", "b.sire_breeding_id", Q(r.Sire));
-            allData.AddPlain("dam_breeding_id", "b.dam_breeding_id", Q(r.Dam));
+            var r = pair.Value;
+            ForgetChanges changes = new ForgetChanges();
+            changes.AddPlain("sire_breeding_id", "b.sire_breeding_id", Q(r.Sire));
+            changes.AddPlain("dam_breeding_id", "b.dam_breeding_id", Q(r.Dam));
             // If neither sire nor dam produced a comparison, there is nothing to check, so no log
             // or delete is emitted.
-            if (PredictionSaveHasRows && allData.Count > 0)
+            if (PredictionSaveHasRows && changes.Count > 0)
             {
-                AppendForgetLog(sql, "WriteMasters", ForgetPick("'breeding_horse.breeding_id=' || btrim(b.breeding_id)", "btrim(b.breeding_id)", "breeding_horse b", "b.breeding_id = " + Q(r.Id), allData, null));
-                ForgetPredictionSave(sql, "SELECT 1 FROM breeding_horse b WHERE b.breeding_id = " + Q(r.Id) + " AND (" + allData.Diff + ")");
+                AppendForgetLog(sql, "WriteMasters", ForgetPick("'breeding_horse.breeding_id=' || btrim(b.breeding_id)", "btrim(b.breeding_id)", "breeding_horse b", "b.breeding_id = " + Q(r.Id), changes, null));
+                ForgetPredictionSave(sql, "SELECT 1 FROM breeding_horse b WHERE b.breeding_id = " + Q(r.Id) + " AND (" + changes.Diff + ")");
             }
             sql.Append("INSERT INTO breeding_horse (breeding_id, blood_id, name, sire_breeding_id, dam_breeding_id) VALUES (");
             sql.Append(Q(r.Id)).Append(", ").Append(Q(r.Blood)).Append(", ").Append(Q(r.Name)).Append(", ");
@@ -563,65 +563,65 @@ internal static partial class LoadJvSince
             sql.AppendLine("ON CONFLICT (breeding_id) DO UPDATE SET blood_id = COALESCE(EXCLUDED.blood_id, breeding_horse.blood_id), name = COALESCE(EXCLUDED.name, breeding_horse.name), sire_breeding_id = COALESCE(EXCLUDED.sire_breeding_id, breeding_horse.sire_breeding_id), dam_breeding_id = COALESCE(EXCLUDED.dam_breeding_id, breeding_horse.dam_breeding_id);");
         }
 
-        foreach (KeyValuePair<string, StrainRow> r2 in Strains)
+        foreach (KeyValuePair<string, StrainRow> pair in Strains)
         {
-            var v2 = r2.Value;
-            ForgetChanges forgetChanges = new ForgetChanges();
-            forgetChanges.AddAlways("name", "s.name", Q(v2.Name));
+            var strain = pair.Value;
+            ForgetChanges changes = new ForgetChanges();
+            changes.AddAlways("name", "s.name", Q(strain.Name));
             if (PredictionSaveHasRows)
             {
-                AppendForgetLog(sql, "WriteMasters", ForgetPick("'strain.breeding_id=' || btrim(s.breeding_id)", "btrim(s.breeding_id)", "strain s", "s.breeding_id = " + Q(v2.Breeding), forgetChanges, null));
+                AppendForgetLog(sql, "WriteMasters", ForgetPick("'strain.breeding_id=' || btrim(s.breeding_id)", "btrim(s.breeding_id)", "strain s", "s.breeding_id = " + Q(strain.Breeding), changes, null));
             }
-            ForgetPredictionSave(sql, "SELECT 1 FROM strain s WHERE s.breeding_id = " + Q(v2.Breeding) + " AND (" + forgetChanges.Diff + ")");
+            ForgetPredictionSave(sql, "SELECT 1 FROM strain s WHERE s.breeding_id = " + Q(strain.Breeding) + " AND (" + changes.Diff + ")");
             sql.Append("INSERT INTO strain (breeding_id, strain_id, name) VALUES (");
-            sql.Append(Q(v2.Breeding)).Append(", ").Append(Q(v2.Strain)).Append(", ").Append(Q(v2.Name)).AppendLine(")");
+            sql.Append(Q(strain.Breeding)).Append(", ").Append(Q(strain.Strain)).Append(", ").Append(Q(strain.Name)).AppendLine(")");
             sql.AppendLine("ON CONFLICT (breeding_id) DO UPDATE SET strain_id = EXCLUDED.strain_id, name = EXCLUDED.name;");
         }
 
-        foreach (KeyValuePair<string, HorseRow> insId2 in Horses)
+        foreach (KeyValuePair<string, HorseRow> pair in Horses)
         {
-            var r3 = insId2.Value;
-            ForgetChanges data = new ForgetChanges();
-            data.Add("blood_id", "h.blood_id", Q(r3.Blood), "h.blood_id IS NULL");
-            data.AddTrimAlways("sex_code", "h.sex_code", Q(r3.Sex));
-            data.AddAlways("birth_date", "h.birth_date", Date(r3.Birth));
-            data.AddPedigree("h", r3.Ped);
+            var horse = pair.Value;
+            ForgetChanges changes = new ForgetChanges();
+            changes.Add("blood_id", "h.blood_id", Q(horse.Blood), "h.blood_id IS NULL");
+            changes.AddTrimAlways("sex_code", "h.sex_code", Q(horse.Sex));
+            changes.AddAlways("birth_date", "h.birth_date", Date(horse.Birth));
+            changes.AddPedigree("h", horse.Ped);
 
             // Only horses entered in races whose data_kubun is '7' are compared. The LEFT JOIN
             // keeps entries whose horse row doesn't exist yet.
             string fromTable = "race_entry e JOIN race r ON r.id = e.race_id AND btrim(r.data_kubun) = '7' LEFT JOIN horse h ON h.blood_id = e.blood_id";
-            string where = "e.blood_id = " + Q(r3.Blood);
+            string where = "e.blood_id = " + Q(horse.Blood);
             if (PredictionSaveHasRows)
             {
-                AppendForgetLog(sql, "WriteMasters", ForgetPick("'horse.blood_id=' || btrim(e.blood_id)", EntryRowSort("r", "e"), fromTable, where, data, null));
+                AppendForgetLog(sql, "WriteMasters", ForgetPick("'horse.blood_id=' || btrim(e.blood_id)", EntryRowSort("r", "e"), fromTable, where, changes, null));
             }
-            ForgetPredictionSave(sql, "SELECT 1 FROM " + fromTable + " WHERE " + where + " AND (" + data.Diff + ")");
+            ForgetPredictionSave(sql, "SELECT 1 FROM " + fromTable + " WHERE " + where + " AND (" + changes.Diff + ")");
 
             sql.Append("INSERT INTO horse (blood_id, name, sex_code, birth_date, trainer_code, sire_breeding_id, dam_breeding_id, sire_sire_breeding_id, sire_dam_breeding_id, dam_sire_breeding_id, dam_dam_breeding_id, sire_sire_sire_breeding_id, sire_sire_dam_breeding_id, sire_dam_sire_breeding_id, sire_dam_dam_breeding_id, dam_sire_sire_breeding_id, dam_sire_dam_breeding_id, dam_dam_sire_breeding_id, dam_dam_dam_breeding_id) VALUES (");
-            sql.Append(Q(r3.Blood)).Append(", ").Append(Q(r3.Name)).Append(", ").Append(Q(r3.Sex)).Append(", ").Append(Date(r3.Birth)).Append(", ").Append(Q(r3.Trainer));
-            AppendPed(sql, r3.Ped);
+            sql.Append(Q(horse.Blood)).Append(", ").Append(Q(horse.Name)).Append(", ").Append(Q(horse.Sex)).Append(", ").Append(Date(horse.Birth)).Append(", ").Append(Q(horse.Trainer));
+            AppendPed(sql, horse.Ped);
             sql.AppendLine(")");
             sql.AppendLine("ON CONFLICT (blood_id) DO UPDATE SET name = EXCLUDED.name, sex_code = EXCLUDED.sex_code, birth_date = EXCLUDED.birth_date, trainer_code = EXCLUDED.trainer_code, sire_breeding_id = EXCLUDED.sire_breeding_id, dam_breeding_id = EXCLUDED.dam_breeding_id, sire_sire_breeding_id = EXCLUDED.sire_sire_breeding_id, sire_dam_breeding_id = EXCLUDED.sire_dam_breeding_id, dam_sire_breeding_id = EXCLUDED.dam_sire_breeding_id, dam_dam_breeding_id = EXCLUDED.dam_dam_breeding_id, sire_sire_sire_breeding_id = EXCLUDED.sire_sire_sire_breeding_id, sire_sire_dam_breeding_id = EXCLUDED.sire_sire_dam_breeding_id, sire_dam_sire_breeding_id = EXCLUDED.sire_dam_sire_breeding_id, sire_dam_dam_breeding_id = EXCLUDED.sire_dam_dam_breeding_id, dam_sire_sire_breeding_id = EXCLUDED.dam_sire_sire_breeding_id, dam_sire_dam_breeding_id = EXCLUDED.dam_sire_dam_breeding_id, dam_dam_sire_breeding_id = EXCLUDED.dam_dam_sire_breeding_id, dam_dam_dam_breeding_id = EXCLUDED.dam_dam_dam_breeding_id;");
         }
 
-        foreach (KeyValuePair<string, HorseRow> r4 in Offspring)
+        foreach (KeyValuePair<string, HorseRow> pair in Offspring)
         {
-            var insBlood = r4.Value;
-            ForgetChanges forgetChanges2 = new ForgetChanges();
-            forgetChanges2.AddAlways("birth_date", "o.birth_date", Date(insBlood.Birth));
-            forgetChanges2.AddPedigree("o", insBlood.Ped);
+            var offspring = pair.Value;
+            ForgetChanges changes = new ForgetChanges();
+            changes.AddAlways("birth_date", "o.birth_date", Date(offspring.Birth));
+            changes.AddPedigree("o", offspring.Ped);
             // Offspring changes matter only for offspring entered in a data_kubun '7' race.
-            string from_o = "offspring o JOIN race_entry e ON e.blood_id = o.blood_id JOIN race r ON r.id = e.race_id AND btrim(r.data_kubun) = '7'";
-            string text = "o.blood_id = " + Q(insBlood.Blood);
+            string fromTable = "offspring o JOIN race_entry e ON e.blood_id = o.blood_id JOIN race r ON r.id = e.race_id AND btrim(r.data_kubun) = '7'";
+            string where = "o.blood_id = " + Q(offspring.Blood);
             if (PredictionSaveHasRows)
             {
-                AppendForgetLog(sql, "WriteMasters", ForgetPick("'offspring.blood_id=' || btrim(o.blood_id)", EntryRowSort("r", "e"), from_o, text, forgetChanges2, null));
+                AppendForgetLog(sql, "WriteMasters", ForgetPick("'offspring.blood_id=' || btrim(o.blood_id)", EntryRowSort("r", "e"), fromTable, where, changes, null));
             }
-            ForgetPredictionSave(sql, "SELECT 1 FROM " + from_o + " WHERE " + text + " AND (" + forgetChanges2.Diff + ")");
+            ForgetPredictionSave(sql, "SELECT 1 FROM " + fromTable + " WHERE " + where + " AND (" + changes.Diff + ")");
 
             sql.Append("INSERT INTO offspring (blood_id, birth_date, sire_breeding_id, dam_breeding_id, sire_sire_breeding_id, sire_dam_breeding_id, dam_sire_breeding_id, dam_dam_breeding_id, sire_sire_sire_breeding_id, sire_sire_dam_breeding_id, sire_dam_sire_breeding_id, sire_dam_dam_breeding_id, dam_sire_sire_breeding_id, dam_sire_dam_breeding_id, dam_dam_sire_breeding_id, dam_dam_dam_breeding_id) VALUES (");
-            sql.Append(Q(insBlood.Blood)).Append(", ").Append(Date(insBlood.Birth));
-            AppendPed(sql, insBlood.Ped);
+            sql.Append(Q(offspring.Blood)).Append(", ").Append(Date(offspring.Birth));
+            AppendPed(sql, offspring.Ped);
             sql.AppendLine(")");
             sql.AppendLine("ON CONFLICT (blood_id) DO UPDATE SET birth_date = EXCLUDED.birth_date, sire_breeding_id = EXCLUDED.sire_breeding_id, dam_breeding_id = EXCLUDED.dam_breeding_id, sire_sire_breeding_id = EXCLUDED.sire_sire_breeding_id, sire_dam_breeding_id = EXCLUDED.sire_dam_breeding_id, dam_sire_breeding_id = EXCLUDED.dam_sire_breeding_id, dam_dam_breeding_id = EXCLUDED.dam_dam_breeding_id, sire_sire_sire_breeding_id = EXCLUDED.sire_sire_sire_breeding_id, sire_sire_dam_breeding_id = EXCLUDED.sire_sire_dam_breeding_id, sire_dam_sire_breeding_id = EXCLUDED.sire_dam_sire_breeding_id, sire_dam_dam_breeding_id = EXCLUDED.sire_dam_dam_breeding_id, dam_sire_sire_breeding_id = EXCLUDED.dam_sire_sire_breeding_id, dam_sire_dam_breeding_id = EXCLUDED.dam_sire_dam_breeding_id, dam_dam_sire_breeding_id = EXCLUDED.dam_dam_sire_breeding_id, dam_dam_dam_breeding_id = EXCLUDED.dam_dam_dam_breeding_id;");
         }

@@ -22,8 +22,8 @@ static partial class LoadJvSince
     return true;
   }
   /// <summary>
-  /// Accepts only records dated today at a central course, with year and round 0-99, day 1-99 and
-  /// horse number 1-28. 37 bytes covers the horse number at 35.
+  /// Accepts only records dated today at a central course, with round and meeting day 0-99, race
+  /// number 1-99 and horse number 1-28. 37 bytes covers the horse number at 35.
   /// </summary>
   static bool MeetingKey(byte[] rec, string today, out string key, out int horseNo)
   {
@@ -32,9 +32,9 @@ static partial class LoadJvSince
     if (Ascii(rec, 11, 8) != today) return false;
     string course = Ascii(rec, 19, 2);
     if (!IsCentral(course)) return false;
-    int year = Digits(rec, 21, 2), round = Digits(rec, 23, 2), day = Digits(rec, 25, 2);
+    int round = Digits(rec, 21, 2), meetDay = Digits(rec, 23, 2), raceNo = Digits(rec, 25, 2);
     horseNo = Digits(rec, 35, 2);
-    if (year < 0 || year > 99 || round < 0 || round > 99 || day < 1 || day > 99) return false;
+    if (round < 0 || round > 99 || meetDay < 0 || meetDay > 99 || raceNo < 1 || raceNo > 99) return false;
     if (horseNo < 1 || horseNo > 28) return false;
     key = RaceKey(rec);
     return key != null && key.Length == 16;
@@ -210,7 +210,7 @@ static partial class LoadJvSince
     Dictionary<string, MeetingHorse> scratches, Dictionary<string, MeetingHorse> jockeys)
   {
     // today must be yyyyMMdd. The notice date is written as yyyy-MM-dd.
-    string year = today.Substring(0, 4), md = today.Substring(4, 4);
+    string year = today.Substring(0, 4), monthDay = today.Substring(4, 4);
     string noticeDate = year + "-" + today.Substring(4, 2) + "-" + today.Substring(6, 2);
     var sql = new StringBuilder();
     // All going, notice and entry statements share one transaction, so a failure saves none of
@@ -226,7 +226,7 @@ static partial class LoadJvSince
         sql.Append(", turf_going_from_we = true, turf_going_we_at = ")
           .Append(Q(m.TurfStamp));
         sql.Append(" WHERE held_year = ").Append(Q(year));
-        sql.Append(" AND held_month_day = ").Append(Q(md));
+        sql.Append(" AND held_month_day = ").Append(Q(monthDay));
         sql.Append(" AND racecourse_code = ").Append(Q(pair.Key)).AppendLine(";");
         count++;
       }
@@ -236,7 +236,7 @@ static partial class LoadJvSince
         sql.Append(", dirt_going_from_we = true, dirt_going_we_at = ")
           .Append(Q(m.DirtStamp));
         sql.Append(" WHERE held_year = ").Append(Q(year));
-        sql.Append(" AND held_month_day = ").Append(Q(md));
+        sql.Append(" AND held_month_day = ").Append(Q(monthDay));
         sql.Append(" AND racecourse_code = ").Append(Q(pair.Key)).AppendLine(";");
         count++;
       }
@@ -392,10 +392,10 @@ static partial class LoadJvSince
   static bool ReadRealtimeWin5(Type t, object jv)
   {
     string today = TokyoDay(), tomorrow = TokyoTomorrow();
-    var checked_days = new List<string>();
-    var seen_days = new HashSet<string>();
-    checked_days.Add(today); seen_days.Add(today);
-    if (seen_days.Add(tomorrow)) checked_days.Add(tomorrow);
+    var checkedDays = new List<string>();
+    var seenDays = new HashSet<string>();
+    checkedDays.Add(today); seenDays.Add(today);
+    if (seenDays.Add(tomorrow)) checkedDays.Add(tomorrow);
     string sql = "SELECT to_char(held_on, 'YYYYMMDD') FROM win5 "
       + "WHERE btrim(data_kubun) NOT IN ('3','7','9') ORDER BY held_on";
     string stdout = RunSqlText(sql, out string err);
@@ -405,19 +405,19 @@ static partial class LoadJvSince
           StringSplitOptions.RemoveEmptyEntries))
       {
         string day = raw.Trim();
-        if (day.Length == 8 && seen_days.Add(day)) checked_days.Add(day);
+        if (day.Length == 8 && seenDays.Add(day)) checkedDays.Add(day);
       }
     int records = 0, none = 0, completed = 0;
-    NoteFinishCount("速報重勝式", completed, checked_days.Count, "日");
-    for (int i = 0; i < checked_days.Count; i++)
+    NoteFinishCount("速報重勝式", completed, checkedDays.Count, "日");
+    for (int i = 0; i < checkedDays.Count; i++)
     {
-      string day = checked_days[i];
+      string day = checkedDays[i];
       bool required = day != today && day != tomorrow;
       bool finished = false;
       if (!ReadOneWin5(t, jv, day, required, ref records, ref none, ref finished))
         return false;
       if (finished) completed++;
-      NoteFinishCount("速報重勝式", completed, checked_days.Count, "日");
+      NoteFinishCount("速報重勝式", completed, checkedDays.Count, "日");
     }
     Console.Error.WriteLine("0B51 records " +
       records.ToString(CultureInfo.InvariantCulture) + " none " +

@@ -255,7 +255,7 @@ static partial class LoadJvSince
 	static bool LoadCourseCodes()
 	{
 		string error;
-		string log = RunSqlText("SELECT code FROM racecourse ORDER BY code;", out error);
+		string output = RunSqlText("SELECT code FROM racecourse ORDER BY code;", out error);
 		if (error != null)
 		{
 			StopReason = error;
@@ -263,11 +263,11 @@ static partial class LoadJvSince
 		}
 		KnownCourses.Clear();
 		// Empty output gives an empty set and still counts as success.
-		if (log == null || log.Length == 0)
+		if (output == null || output.Length == 0)
 		{
 			return true;
 		}
-		string[] codes = log.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+		string[] codes = output.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 		for (int i = 0; i < codes.Length; i++)
 		{
 			string code = codes[i].Trim();
@@ -281,9 +281,9 @@ static partial class LoadJvSince
 		return true;
 	}
 
-	static bool IsCentral(string jyo)
+	static bool IsCentral(string course)
 	{
-		return jyo == "01" || jyo == "02" || jyo == "03" || jyo == "04" || jyo == "05" || jyo == "06" || jyo == "07" || jyo == "08" || jyo == "09" || jyo == "10";
+		return course == "01" || course == "02" || course == "03" || course == "04" || course == "05" || course == "06" || course == "07" || course == "08" || course == "09" || course == "10";
 	}
 
 	// 表に無い場の行だけ落とす。
@@ -419,16 +419,16 @@ static partial class LoadJvSince
 	static void NoteUnknownGoing(string label, string recordKey, int at, System.Nullable<byte> raw)
 	{
 		// 何が落ちたのかと、実際に来た値を残す。
-		string raw_hex = raw.HasValue ? "0x" + raw.Value.ToString("X2", CultureInfo.InvariantCulture) : "無し";
+		string rawHex = raw.HasValue ? "0x" + raw.Value.ToString("X2", CultureInfo.InvariantCulture) : "無し";
 		// The reported position is 1-based: at = 9 prints 位置10.
-		string at_text = (recordKey ?? "") + " 位置" + (at + 1).ToString(CultureInfo.InvariantCulture) + " 値" + raw_hex;
+		string atText = (recordKey ?? "") + " 位置" + (at + 1).ToString(CultureInfo.InvariantCulture) + " 値" + rawHex;
 		// ラベルと位置と値で重複を落とす
-		if (!SkipSeen.Add(label + "\x0" + at_text))
+		if (!SkipSeen.Add(label + "\x0" + atText))
 		{
 			return;
 		}
 		Skip(label + "が表に無い");
-		Console.WriteLine("warning\t" + label + "が表に無い " + at_text);
+		Console.WriteLine("warning\t" + label + "が表に無い " + atText);
 	}
 
 	static string Weather(byte[] rec, int at)

@@ -179,8 +179,8 @@ internal static partial class LoadJvSince
         row.JockeyBefore = Code5(rec, 301);
         row.Trainer = Code5(rec, 85);
         row.Impost = (decimal)impost / 10m;
-        int nb = Digits(rec, 291, 3);
-        row.ImpostBefore = nb > 0 ? (decimal)nb / 10m : (decimal?)null;
+        int impostBefore = Digits(rec, 291, 3);
+        row.ImpostBefore = impostBefore > 0 ? (decimal)impostBefore / 10m : (decimal?)null;
 
         // FillWeight flags a refused weight through row.Skip. The row is not stored yet, so
         // returning here drops it.
@@ -273,7 +273,7 @@ internal static partial class LoadJvSince
         NoteHrPays();
     }
 
-    private static bool OddAccepted(byte[] rec, string id)
+    private static bool OddsAccepted(byte[] rec, string id)
     {
         string key = RaceKey(rec);
         if (key == null || !KeepRace(rec, key)) return false;
@@ -292,7 +292,7 @@ internal static partial class LoadJvSince
 
     private static void TakeO1(byte[] rec)
     {
-        if (!OddAccepted(rec, "O1")) return;
+        if (!OddsAccepted(rec, "O1")) return;
         if (!RaceReady(RaceKey(rec))) { HoldRecord(rec, "O1", RaceKey(rec)); return; }
         StoreO1(rec);
     }
@@ -344,7 +344,7 @@ internal static partial class LoadJvSince
 
     private static void TakeOdds(byte[] rec, string id)
     {
-        if (!OddAccepted(rec, id)) return;
+        if (!OddsAccepted(rec, id)) return;
         if (!RaceReady(RaceKey(rec))) { HoldRecord(rec, id, RaceKey(rec)); return; }
         StoreOdds(rec, id);
     }
@@ -578,21 +578,21 @@ internal static partial class LoadJvSince
     private static string Announced(byte[] rec, string kubun)
     {
         if (kubun != "1" || rec.Length < 35) return "";
-        string h = Ascii(rec, 27, 8);
-        if (h == "00000000" || h == "        ") return "";
+        string stamp = Ascii(rec, 27, 8);
+        if (stamp == "00000000" || stamp == "        ") return "";
         int month, day, hour, minute;
-        if (h.Length != 8
-            || !int.TryParse(h.Substring(0, 2), NumberStyles.None, CultureInfo.InvariantCulture, out month)
-            || !int.TryParse(h.Substring(2, 2), NumberStyles.None, CultureInfo.InvariantCulture, out day)
-            || !int.TryParse(h.Substring(4, 2), NumberStyles.None, CultureInfo.InvariantCulture, out hour)
-            || !int.TryParse(h.Substring(6, 2), NumberStyles.None, CultureInfo.InvariantCulture, out minute)
+        if (stamp.Length != 8
+            || !int.TryParse(stamp.Substring(0, 2), NumberStyles.None, CultureInfo.InvariantCulture, out month)
+            || !int.TryParse(stamp.Substring(2, 2), NumberStyles.None, CultureInfo.InvariantCulture, out day)
+            || !int.TryParse(stamp.Substring(4, 2), NumberStyles.None, CultureInfo.InvariantCulture, out hour)
+            || !int.TryParse(stamp.Substring(6, 2), NumberStyles.None, CultureInfo.InvariantCulture, out minute)
             || month < 1 || month > 12 || day < 1 || day > LastCalendarDay || hour > 23 || minute > 59)
             return "";
         string year = Ascii(rec, 11, 4);
         // The field reads as MMddHHmm. It is joined with the record year into "yyyy-MM-dd
         // HH:mm:00".
-        return year + "-" + h.Substring(0, 2) + "-" + h.Substring(2, 2) + " "
-             + h.Substring(4, 2) + ":" + h.Substring(6, 2) + ":00";
+        return year + "-" + stamp.Substring(0, 2) + "-" + stamp.Substring(2, 2) + " "
+             + stamp.Substring(4, 2) + ":" + stamp.Substring(6, 2) + ":00";
     }
 
     /// <summary>
@@ -679,13 +679,13 @@ internal static partial class LoadJvSince
     private static int DetectBt(byte[] rec)
     {
         if (rec.Length < 87) return 0;
-        string a = QuietText(rec, 49, 36);
-        string str = QuietText(rec, 19, 30);
-        if (Id8(rec, 11) != null && str != null && str.Length > 0 && a != null && a.Length > 0) return 8;
-        string n = QuietText(rec, 51, 36);
-        string s = QuietText(rec, 21, 30);
+        string name8 = QuietText(rec, 49, 36);
+        string strain8 = QuietText(rec, 19, 30);
+        if (Id8(rec, 11) != null && strain8 != null && strain8.Length > 0 && name8 != null && name8.Length > 0) return 8;
+        string name10 = QuietText(rec, 51, 36);
+        string strain10 = QuietText(rec, 21, 30);
         // The 10-wide reading also needs the 8-wide name position to be blank.
-        if (Id10(rec, 11) != null && s != null && s.Length > 0 && n != null && n.Length > 0 && (a == null || a.Length == 0)) return 10;
+        if (Id10(rec, 11) != null && strain10 != null && strain10.Length > 0 && name10 != null && name10.Length > 0 && (name8 == null || name8.Length == 0)) return 10;
         return 0;
     }
 

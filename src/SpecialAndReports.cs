@@ -116,26 +116,26 @@ internal static partial class LoadJvSince {
 				PrintStop();
 				return 1;
 			}
-			int status, readCount;
-			int soonResult = OpenAt(jvType, jv, "RACE", SpecialFrom, 4,
-				out status, out readCount);
+			int readCount, downloadCount;
+			int openResult = OpenAt(jvType, jv, "RACE", SpecialFrom, 4,
+				out readCount, out downloadCount);
 			if (StopIfCancelled() || StopReason != null) {
 				PrintStop();
 				return 1;
 			}
 			// -1 means no stored RACE data. This is reported, and the run ends with zero counts
 			// rather than as a failure.
-			if (soonResult == -1) {
+			if (openResult == -1) {
 				Console.Error.WriteLine("RACE は蓄積データが無い");
 				Console.Error.Flush();
 			} else {
-				if (soonResult != 0) {
+				if (openResult != 0) {
 					StopReason = "RACE を開けない "
-						+ soonResult.ToString(CultureInfo.InvariantCulture);
+						+ openResult.ToString(CultureInfo.InvariantCulture);
 					PrintStop();
 					return 1;
 				}
-				if (readCount > 0 && !WaitDownload(jvType, jv, readCount,
+				if (downloadCount > 0 && !WaitDownload(jvType, jv, downloadCount,
 						YearDownloadHours, false)) {
 					PrintStop();
 					return 1;
@@ -168,15 +168,15 @@ internal static partial class LoadJvSince {
 		bool skip = false;
 		bool fileData = false;
 		var sql = new StringBuilder();
-		var limits = 0;
+		var guard = 0;
 		var args = new object[] {
 			new byte[1], 200000, ""
 		};
-		int staleMinutes = 0;
+		int copyFailures = 0;
 		// Caps the number of JVGets calls at 5,000,000 so a source that never reports the end
 		// cannot loop forever.
-		while (limits < 5000000) {
-			limits++;
+		while (guard < 5000000) {
+			guard++;
 			if (StopIfCancelled()) {
 				CancelDownload(t, jv);
 				StopReason = CancelledToken;
@@ -187,17 +187,17 @@ internal static partial class LoadJvSince {
 			args[0] = new byte[1];
 			args[1] = 200000;
 			args[2] = "";
-			var pass = new ParameterModifier(3);
-			pass[0] = true;
-			pass[2] = true;
+			var modifier = new ParameterModifier(3);
+			modifier[0] = true;
+			modifier[2] = true;
 			int code;
 			try {
 				code = ToInt(t.InvokeMember("JVGets",
 					BindingFlags.InvokeMethod, null, jv,
-					args, new[] { pass }, CultureInfo.InvariantCulture, null));
+					args, new[] { modifier }, CultureInfo.InvariantCulture, null));
 			} catch (OutOfMemoryException) {
-				staleMinutes++;
-				if (staleMinutes > DownloadStallMinutes) {
+				copyFailures++;
+				if (copyFailures > DownloadStallMinutes) {
 					StopReason = "メモリが足りない";
 					return false;
 				}
@@ -251,16 +251,16 @@ internal static partial class LoadJvSince {
 				continue;
 			}
 			fileData = true;
-			staleMinutes = 0;
-			var all = args[0] as byte[];
-			if (all == null || all.Length < 2) continue;
+			copyFailures = 0;
+			var raw = args[0] as byte[];
+			if (raw == null || raw.Length < 2) continue;
 			// The returned length can exceed the array that came back, so the copy is trimmed to
 			// what exists.
-			int used = code > all.Length ? all.Length : code;
-			if (used < 2) continue;
-			var buf = new byte[used];
-			Buffer.BlockCopy(all, 0, buf, 0, used);
-			var line = SpecialUpdateFor(buf);
+			int valid = code > raw.Length ? raw.Length : code;
+			if (valid < 2) continue;
+			var rec = new byte[valid];
+			Buffer.BlockCopy(raw, 0, rec, 0, valid);
+			var line = SpecialUpdateFor(rec);
 			if (line != null) sql.AppendLine(line);
 		}
 		StopReason = "年のファイルが多すぎる";

@@ -43,15 +43,15 @@ static partial class LoadJvSince
     {
         // loaded_through：取り込んだ一番進んだ時刻（報告用）
         // file_token の 14 桁：そのファイルで止まってよい時刻（再開の判定用）
-        string oneError;
-        string many = RunSqlText(
+        string error;
+        string output = RunSqlText(
             "SELECT to_char(loaded_through, 'YYYY-MM-DD HH24:MI:SS')" +
             " || '|' || file_token FROM import_file" +
-            " ORDER BY loaded_through, file_token;", out oneError);
-        if (oneError != null) { StopReason = oneError; return false; }
-        if (many != null && many.Length > 0)
+            " ORDER BY loaded_through, file_token;", out error);
+        if (error != null) { StopReason = error; return false; }
+        if (output != null && output.Length > 0)
         {
-            string[] lines = many.Split(new char[] { '\n' },
+            string[] lines = output.Split(new char[] { '\n' },
                 StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < lines.Length; i++)
             {
@@ -83,22 +83,22 @@ static partial class LoadJvSince
     // fetch_time.latest_from_on を読む
     static bool ReadLatestDay()
     {
-        string sql = RunSqlText(
+        string output = RunSqlText(
             "SELECT to_char(latest_from_on, 'YYYY-MM-DD')" +
             " FROM fetch_time WHERE latest_from_on IS NOT NULL;", out string error);
         if (error != null) { StopReason = error; return false; }
         // Cleared first so an empty result means there is no latest day, not a stale one.
         LatestFromDay = null;
-        if (sql == null) return true;
-        string val = sql.Trim();
-        if (val.Length == 0) return true;
-        if (val.Length < 10 || val[4] != '-' || val[7] != '-')
+        if (output == null) return true;
+        string day = output.Trim();
+        if (day.Length == 0) return true;
+        if (day.Length < 10 || day[4] != '-' || day[7] != '-')
         {
             StopReason = "再開の時刻が読めない";
             return false;
         }
         // With several rows the output holds one per line, and only the first row's day is kept.
-        LatestFromDay = val.Substring(0, 10);
+        LatestFromDay = day.Substring(0, 10);
         return true;
     }
 
@@ -520,13 +520,13 @@ static partial class LoadJvSince
     {
         // The ParameterModifier marks slots 3 to 5 as by-reference so the call can write them back
         // into this array. The read and download counts come from slots 3 and 4.
-        object[] a = new object[] { spec, from, option, 0, 0, "" };
+        object[] args = new object[] { spec, from, option, 0, 0, "" };
         ParameterModifier mod = new ParameterModifier(6);
         mod[3] = true; mod[4] = true; mod[5] = true;
         int code = ToInt(t.InvokeMember("JVOpen", BindingFlags.InvokeMethod, null, jv,
-            a, new ParameterModifier[] { mod }, CultureInfo.InvariantCulture, null));
-        readCount = ToInt(a[3]);
-        downloadCount = ToInt(a[4]);
+            args, new ParameterModifier[] { mod }, CultureInfo.InvariantCulture, null));
+        readCount = ToInt(args[3]);
+        downloadCount = ToInt(args[4]);
         return code;
     }
 
