@@ -380,8 +380,8 @@ static partial class LoadJvSince
     var days = new List<string>();
     DateTime date = DateTime.ParseExact(today, "yyyyMMdd",
       CultureInfo.InvariantCulture);
-    if (date.AddDays(2).Year != date.Year) return days;
-    for (int n = 1; n < 3; n++)
+    if (date.AddDays(OddsDays - 1).Year != date.Year) return days;
+    for (int n = 1; n < OddsDays; n++)
       days.Add(date.AddDays(n).ToString("yyyyMMdd", CultureInfo.InvariantCulture));
     return days;
   }

@@ -530,7 +530,7 @@ static partial class LoadJvSince
         if (ShortRaCount > 0 && string.IsNullOrEmpty(ShortRaFile) && !string.IsNullOrEmpty(endedName))
             ShortRaFile = endedName;
         if (ShortRaCount > 0 && !string.IsNullOrEmpty(ShortRaFile))
-            Console.WriteLine("short_ra\t" + ShortRaFile + "\t" + ShortRaCount.ToString(CultureInfo.InvariantCulture));
+            Console.WriteLine(ShortRaMark + "\t" + ShortRaFile + "\t" + ShortRaCount.ToString(CultureInfo.InvariantCulture));
         // Always reset, so the next file starts from zero.
         ShortRaCount = 0;
         ShortRaFile = null;

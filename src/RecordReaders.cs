@@ -487,7 +487,7 @@ internal static partial class LoadJvSince
     {
         if (rec.Length <= JockeyRemovedAt) { Skip("騎手抹消区分が無い"); return; }
         // A deletion record leaves Removed untouched.
-        if (Ascii(rec, 2, 1) == "0") return;    // データ区分0：削除
+        if (Ascii(rec, JockeyKubunAt, 1) == "0") return;    // データ区分0：削除
 
         string removed = Ascii(rec, JockeyRemovedAt, 1);
         // An unknown value leaves Removed as it was, and the caller stores the row anyway.

@@ -324,8 +324,8 @@ internal static partial class LoadJvSince {
 		LimitDay = args[1];
 		for (int i = 2; i < args.Length; i++) {
 			int place = LimitPlace(FileDay(args[i]), LimitDay);
-			// Places 1 and 2 are skipped, and every other result is read.
-			if (place == 2 || place == 1)
+			// A skipped day or a later month is skipped, and every other result is read.
+			if (place == LimitStopMonth || place == LimitSkipDay)
 				Console.WriteLine("skip\t" + args[i]);
 			else
 				Console.WriteLine("read\t" + args[i]);

@@ -253,7 +253,7 @@ static partial class LoadJvSince
         psi.StandardOutputEncoding = Utf8;
         psi.StandardErrorEncoding = Utf8;
         // These set the child's stdio encoding. Its stdout and stderr are decoded as Utf8 here.
-        psi.EnvironmentVariables["PYTHONUTF8"] = "1";
+        psi.EnvironmentVariables["PYTHONUTF8"] = PythonUtf8Mode;
         psi.EnvironmentVariables["PYTHONIOENCODING"] = PythonIoEncoding;
         psi.EnvironmentVariables["BOON_DB_HOST"] = DbHost;
         psi.EnvironmentVariables["BOON_DB_PORT"] =
@@ -589,12 +589,12 @@ static partial class LoadJvSince
     // 認証の失敗は閉じてから JVInit を取り直し、待ってやり直す。最大 3 回
     static int OpenWithAuthRetry(OpenCall open, CloseCall close, InitCall init)
     {
-        for (int n = 1; n <= 3; n++)
+        for (int n = 1; n <= AuthOpenTries; n++)
         {
             int code = open();
             // The third result is returned whatever it is. A code outside AuthOpenCodes returns at
             // once.
-            if (!AuthOpenCode(code) || n == 3) return code;
+            if (!AuthOpenCode(code) || n == AuthOpenTries) return code;
             NoteAuthRetry(code, n);
             close();
             if (StopIfCancelled()) return code;

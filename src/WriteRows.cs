@@ -339,29 +339,30 @@ internal static partial class LoadJvSince {
     }
   }
   private static bool FileAfterLimit(string name) {
-    return LimitPlace(FileDay(name), LimitDay) != 0;
+    return LimitPlace(FileDay(name), LimitDay) != LimitRead;
   }
   /// <summary>
-  /// Returns 2 when the first six characters sort after the limit's. Returns 1 when they do not,
-  /// but the whole string sorts later. Returns 0 otherwise, or when either value is null or shorter
-  /// than 8. A day number above LastCalendarDay gives 0 unless the first six already sort later.
-  /// Example: with the same first six, day digits 20 against limit digits 15 give 1.
+  /// Returns LimitStopMonth when the first six characters sort after the limit's. Returns
+  /// LimitSkipDay when they do not, but the whole string sorts later. Returns LimitRead otherwise,
+  /// or when either value is null or shorter than 8. A day number above LastCalendarDay gives
+  /// LimitRead unless the first six already sort later. Example: with the same first six, day
+  /// digits 20 against limit digits 15 give LimitSkipDay.
   /// </summary>
   private static int LimitPlace(string day, string limit) {
     if (day == null || limit == null || day.Length < 8 || limit.Length < 8) {
-      return 0;
+      return LimitRead;
     }
     if (String.CompareOrdinal(day.Substring(0, 6), limit.Substring(0, 6)) > 0) {
-      return 2;
+      return LimitStopMonth;
     }
     int n;
     if (Int32.TryParse(day.Substring(6, 2), NumberStyles.None, CultureInfo.InvariantCulture, out n) && n > LastCalendarDay) {
-      return 0;
+      return LimitRead;
     }
     if (String.CompareOrdinal(day, limit) > 0) {
-      return 1;
+      return LimitSkipDay;
     }
-    return 0;
+    return LimitRead;
   }
   private static void NotePastLimit(string name) {
     // HashSet.Add returns false for a name already seen, so each name is counted and printed once.
@@ -370,7 +371,7 @@ internal static partial class LoadJvSince {
       return;
     }
     PastLimitFiles++;
-    Console.WriteLine("past_limit\t" + name + "\t" + PastLimitFiles.ToString(CultureInfo.InvariantCulture));
+    Console.WriteLine(PastLimitMark + "\t" + name + "\t" + PastLimitFiles.ToString(CultureInfo.InvariantCulture));
   }
   private static string ImportFileSql(string token, string shown) {
     // DO NOTHING keeps the first loaded_through recorded for a token. The value in shown must
