@@ -482,7 +482,7 @@ internal static partial class LoadJvSince
 
         FetchSqlTicks += fetchSqlTicks;
         FetchSqlCount++;
-        NoteFetchLog(((ReadingSpec == null ? "" : ReadingSpec + " ") + "保存 " + SqlSentBytes.ToString(CultureInfo.InvariantCulture) + "バイト " + SecondsText(fetchSqlTicks) + "秒"));
+        NoteFetchLog((ReadingSpec == null ? "" : ReadingSpec + " ") + "保存 " + SqlSentBytes.ToString(CultureInfo.InvariantCulture) + "バイト " + SecondsText(fetchSqlTicks) + "秒");
 
         OpenOdds();
         if (!success)

@@ -329,10 +329,8 @@ internal static partial class LoadJvSince
         {
             return ReportJvVersion();
         }
-        {
-            System.Console.WriteLine("latest、year、years、special、master、masterlocal、ui、test、version のいずれかを指定する");
-            return 1;
-        }
+        System.Console.WriteLine("latest、year、years、special、master、masterlocal、ui、test、version のいずれかを指定する");
+        return 1;
     }
 
     private static int ReportJvVersion()
@@ -791,7 +789,7 @@ internal static partial class LoadJvSince
     private static int? WorkTenths(byte[] rec, int at, int length)
     {
         int value = Digits(rec, at, length);
-        if (!(value > 0))
+        if (value <= 0)
         {
             return null;
         }
@@ -935,11 +933,11 @@ internal static partial class LoadJvSince
         {
             return null;
         }
-        if (rec[at] == (byte)'1')
+        if (rec[at] == '1')
         {
             return true;
         }
-        if (rec[at] == (byte)'0')
+        if (rec[at] == '0')
         {
             return false;
         }

@@ -522,7 +522,7 @@ static partial class LoadJvSince
       RealtimeWarnings.Add(day + "の速報重勝式は保存していない。");
       return true;
     }
-    none = none + 1;
+    none++;
     return true;
   }
   /// <summary>

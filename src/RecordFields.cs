@@ -416,7 +416,7 @@ static partial class LoadJvSince
 		return null;
 	}
 
-	static void NoteUnknownGoing(string label, string recordKey, int at, System.Nullable<byte> raw)
+	static void NoteUnknownGoing(string label, string recordKey, int at, byte? raw)
 	{
 		// 何が落ちたのかと、実際に来た値を残す。
 		string rawHex = raw.HasValue ? "0x" + raw.Value.ToString("X2", CultureInfo.InvariantCulture) : "無し";
@@ -697,10 +697,9 @@ static partial class LoadJvSince
 		byte[] bytes = Slice(rec, at, len);
 		try
 		{
-			string value = Cp932.GetString(bytes).Trim();
-			return value;
+			return Cp932.GetString(bytes).Trim();
 		}
-		catch (System.Text.DecoderFallbackException)
+		catch (DecoderFallbackException)
 		{
 			Skip(label + "が cp932 でない");
 			return null;

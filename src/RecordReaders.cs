@@ -178,9 +178,9 @@ internal static partial class LoadJvSince
         row.Jockey = Code5(rec, 296);
         row.JockeyBefore = Code5(rec, 301);
         row.Trainer = Code5(rec, 85);
-        row.Impost = (decimal)impost / 10m;
+        row.Impost = impost / 10m;
         int impostBefore = Digits(rec, 291, 3);
-        row.ImpostBefore = impostBefore > 0 ? (decimal)impostBefore / 10m : (decimal?)null;
+        row.ImpostBefore = impostBefore > 0 ? impostBefore / 10m : (decimal?)null;
 
         // FillWeight flags a refused weight through row.Skip. The row is not stored yet, so
         // returning here drops it.

@@ -18,9 +18,9 @@ static partial class LoadJvSince
         string stamp = token.Substring(token.Length - 14, 14);
         DateTime at;
         if (!DateTime.TryParseExact(stamp, "yyyyMMddHHmmss",
-                System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.None, out at)) return null;
-        return at.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                CultureInfo.InvariantCulture,
+                DateTimeStyles.None, out at)) return null;
+        return at.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
     }
     static void WriteHex(TextWriter sql, byte[] body)
     {
@@ -257,7 +257,7 @@ static partial class LoadJvSince
         psi.EnvironmentVariables["PYTHONIOENCODING"] = PythonIoEncoding;
         psi.EnvironmentVariables["BOON_DB_HOST"] = DbHost;
         psi.EnvironmentVariables["BOON_DB_PORT"] =
-            DbPort.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            DbPort.ToString(CultureInfo.InvariantCulture);
         psi.EnvironmentVariables["BOON_DB_NAME"] = DbName;
         psi.EnvironmentVariables["BOON_DB_USER"] = DbUser;
         psi.EnvironmentVariables[ScreenPortEnv] = screenPort;
@@ -304,7 +304,7 @@ static partial class LoadJvSince
         error = null;
         // 番号は 1 から。0 は送らない
         SqlSent++;
-        string number = SqlSent.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        string number = SqlSent.ToString(CultureInfo.InvariantCulture);
         long length = new FileInfo(path).Length;
         SqlSentBytes = length;
         try
@@ -313,7 +313,7 @@ static partial class LoadJvSince
             // stdin for this statement.
             byte[] head = Encoding.ASCII.GetBytes(
                 mode + " " + number + " " +
-                length.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n");
+                length.ToString(CultureInfo.InvariantCulture) + "\n");
             SqlToChild.Write(head, 0, head.Length);
             using (FileStream f = new FileStream(path, FileMode.Open,
                 FileAccess.Read, FileShare.Read))
@@ -346,7 +346,7 @@ static partial class LoadJvSince
             // full timeout for the child to exit.
             KillSqlSession();
             error = SqlFailure("保存が" + SaveTimeoutMinutes
-                .ToString(System.Globalization.CultureInfo.InvariantCulture) + "分で終わらない", null);
+                .ToString(CultureInfo.InvariantCulture) + "分で終わらない", null);
             ForgetSqlSession();
             return false;
         }
@@ -884,6 +884,6 @@ static partial class LoadJvSince
     static string SecondsText(long ticks)
     {
         // ティックを秒へ換える。小数 1 桁
-        return ((double)ticks / (double)Stopwatch.Frequency).ToString("0.0", CultureInfo.InvariantCulture);
+        return ((double)ticks / Stopwatch.Frequency).ToString("0.0", CultureInfo.InvariantCulture);
     }
 }

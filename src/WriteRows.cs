@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Globalization;
 using System.Text;
 using System.Collections.Generic;
@@ -253,8 +252,6 @@ internal static partial class LoadJvSince {
     }
   }
   private static void WriteOddsInsert(StringBuilder sql, OddsRow o) {
-    if (PredictionSaveHasRows && RaceBeforeYesterday(o.RaceKey)) {
-    }
     // The StringWriter writes straight into sql, so the hex body is appended without building a
     // separate string.
     using (StringWriter writer = new StringWriter(sql)) {
