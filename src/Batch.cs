@@ -326,9 +326,9 @@ internal static partial class LoadJvSince
         Held.Remove(key);
         for (int i = 0; i < keep.Count; i++)
         {
-            var rec = keep[i];
-            var body = new byte[rec.Length];
-            HeldStore.Seek(rec.Offset, SeekOrigin.Begin);
+            var held = keep[i];
+            var body = new byte[held.Length];
+            HeldStore.Seek(held.Offset, SeekOrigin.Begin);
             int filled = 0;
             // Read may return fewer bytes than asked for, so keep reading. A zero return means the
             // temp file is shorter than the recorded offset plus length.
@@ -341,29 +341,29 @@ internal static partial class LoadJvSince
                 }
                 filled += n;
             }
-            if (rec.Id == "HR")
+            if (held.Id == "HR")
             {
                 var pay = new PayRow();
                 pay.RaceKey = key;
                 pay.Body = BodyAfter(body, 0);
-                pay.FileToken = rec.FileToken;
+                pay.FileToken = held.FileToken;
                 // This overwrites any payout already in this batch for the same race.
                 Pays[key] = pay;
                 HeldPays--;
                 PassPaysAttached++;
             }
-            else if (rec.Id == "O1")
+            else if (held.Id == "O1")
             {
                 StoreO1(body);
             }
             else
             {
-                StoreOdds(body, rec.Id);
+                StoreOdds(body, held.Id);
             }
             // Held bodies count at twice their length toward the flush threshold. For example, a
             // 500-byte record adds 1000.
             BatchBytes += body.Length * 2L;
-            HeldWrittenTokens.Add(rec.FileToken);
+            HeldWrittenTokens.Add(held.FileToken);
         }
     }
 
@@ -375,24 +375,24 @@ internal static partial class LoadJvSince
         {
             for (int i = 0; i < left.Count; i++)
             {
-                var rec = left[i];
-                var name = rec.FileName ?? rec.FileToken ?? "";
-                int[] c;
-                if (!perFile.TryGetValue(name, out c))
+                var held = left[i];
+                var name = held.FileName ?? held.FileToken ?? "";
+                int[] counts;
+                if (!perFile.TryGetValue(name, out counts))
                 {
-                    c = new int[2];
-                    perFile[name] = c;
+                    counts = new int[2];
+                    perFile[name] = counts;
                     order.Add(name);
                 }
                 // Slot 0 counts payouts and slot 1 counts every other held id.
-                c[rec.Id == "HR" ? 0 : 1]++;
+                counts[held.Id == "HR" ? 0 : 1]++;
             }
         }
 
         for (int i = 0; i < order.Count; i++)
         {
-            var c = perFile[order[i]];
-            NoteFetchLog("結びつかなかった " + order[i] + " 払戻 " + c[0].ToString(CultureInfo.InvariantCulture) + " オッズ " + c[1].ToString(CultureInfo.InvariantCulture));
+            var counts = perFile[order[i]];
+            NoteFetchLog("結びつかなかった " + order[i] + " 払戻 " + counts[0].ToString(CultureInfo.InvariantCulture) + " オッズ " + counts[1].ToString(CultureInfo.InvariantCulture));
         }
 
         ClearHeld();

@@ -74,7 +74,7 @@ static partial class LoadJvSince
 		foreach (KeyValuePair<string, EntryRow> p in entries)
 		{
 			EntryRow r = p.Value;
-			string year, md, course;
+			string year, monthDay, course;
 			int round, day, raceNo;
 			RaceRow race;
 			// When the race isn't in this batch, the key is split back into its columns. The row
@@ -82,10 +82,10 @@ static partial class LoadJvSince
 			// once and skipped.
 			if (Races.TryGetValue(r.RaceKey, out race))
 			{
-				year = race.Year; md = race.MonthDay; course = race.Course;
+				year = race.Year; monthDay = race.MonthDay; course = race.Course;
 				round = race.Round; day = race.MeetDay; raceNo = race.RaceNo;
 			}
-			else if (!RaceParts(r.RaceKey, out year, out md, out course, out round, out day, out raceNo) || !KnownRaces.Contains(r.RaceKey))
+			else if (!RaceParts(r.RaceKey, out year, out monthDay, out course, out round, out day, out raceNo) || !KnownRaces.Contains(r.RaceKey))
 			{
 				SkipOnce("レース詳細が無い", r.RaceKey + r.Blood);
 				continue;
@@ -105,7 +105,7 @@ static partial class LoadJvSince
 			sql.Append(Num(r.Time)).Append(", ").Append(Num(r.Last3)).Append(", ").Append(Q(r.Margin)).Append(", ");
 			sql.Append(Q(r.Style)).Append(", ").Append(DecN(r.WinOdds)).Append(", ").Append(Num(r.WinPop));
 			sql.Append(" FROM race WHERE held_year = ").Append(Q(year));
-			sql.Append(" AND held_month_day = ").Append(Q(md));
+			sql.Append(" AND held_month_day = ").Append(Q(monthDay));
 			sql.Append(" AND racecourse_code = ").Append(Q(course));
 			// These conditions must stay in step with the race insert and with RaceWhere.
 			sql.Append(" AND ").Append(round < 1 ? "meeting_round IS NULL" : "meeting_round = " + round.ToString(CultureInfo.InvariantCulture));

@@ -738,13 +738,13 @@ static partial class LoadJvSince
         Dictionary<string, int> taken = new Dictionary<string, int>();
         for (int i = 0; i < HeldWrittenTokens.Count; i++)
         {
-            string t = HeldWrittenTokens[i];
+            string token = HeldWrittenTokens[i];
             // The file still being read is skipped because it may get more records after this
             // batch.
-            if (String.IsNullOrEmpty(t) || t == CurrentFileToken) continue;
+            if (String.IsNullOrEmpty(token) || token == CurrentFileToken) continue;
             int sofar;
-            taken.TryGetValue(t, out sofar);
-            taken[t] = sofar + 1;
+            taken.TryGetValue(token, out sofar);
+            taken[token] = sofar + 1;
         }
         foreach (KeyValuePair<string, int> pair in taken)
         {
